@@ -12,16 +12,14 @@ namespace OzLidarTemporalAnalyst
     using System.IO;
     using System.Linq;
 
-    using VELNONIA.MatrixAuth.Data;
-    using VELNONIA.OzData;
-    using VELNONIA.OzDataLoader;
-    using VELNONIA.OzDCUData;
-    using VELNONIA.OzDCUClient;
-    using VELNONIA.OzVisual.Charting;
-    using VELNONIA.OzVisual.Table;
+    using AVORS.MatrixAuth.Data;
+    using AVORS.OzData;
+    using AVORS.OzDataLoader;
+    using AVORS.OzDCUData;
+    using AVORS.OzDCUClient;
 
     using DaldaRen.Controls.WPF;
-    using DaldaRen.Tools;
+    using LidarWare.Tools;
     using OzMX;
     using OzMX.DataModel;
 
@@ -763,7 +761,7 @@ namespace OzLidarTemporalAnalyst
 
                     foreach (var sd in stateData)
                     {
-                        var lsd = new VELNONIA.OzDCUData.LidarStateData()
+                        var lsd = new AVORS.OzDCUData.LidarStateData()
                         {
                             AcquiredAt = sd.AcquiredAt,
                             GasPressure = sd.Gas_pressure,

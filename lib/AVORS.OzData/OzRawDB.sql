@@ -1,0 +1,4 @@
+-- The schema of an .ozr data file: the device, its raw profiles (channels as little-endian 4-byte floats) and its running state.
+CREATE TABLE Oz_dev (DevID uniqueidentifier NOT NULL PRIMARY KEY, DevName nvarchar(100), ComputingParam ntext, Comment ntext);
+CREATE TABLE Oz_raw (AcquiredAt datetime NOT NULL, Acc_count int, Latitude real, Longitude real, Altitude real, Baro real, Ch_266 image, Ch_289 image, Ch_316 image, DevHumidity real, DevTemperature real, Energy_266 real, Energy_289 real, Energy_316 real, Humidity real, Temperature real, Resolution real, Wd real, Ws real);
+CREATE TABLE Oz_running_param (AcquiredAt datetime NOT NULL, Gas_pressure real, Laser_energy real, Dev_humidity real, Dev_temperature real, Env_humidity real, Env_temperature real, Env_baro real, Env_wind_direction real, Env_wind_speed real, Cooler_temperature real, Crystal_temperature real, Dev_Consumption real);
