@@ -1504,6 +1504,8 @@ namespace OzLidarTemporalAnalyst
                             this._cloud_dtBegin.IsEnabled = true;
                             this._cloud_dtEnd.IsEnabled = true;
 
+                            this._btnSetupLogin.IsEnabled = true;
+
                             this._infoBoardFromCloud.State = InfoBoardState.Positive;
                             this._infoBoardFromCloud.Infomation = "正在反演 ... ";
                             break;
