@@ -24,8 +24,7 @@ namespace OzLidarTemporalAnalyst
         /// </summary>
         public static void Write(TextWriter writer, IEnumerable<OzRawData> datas, OzAlgrithm algorithms, DataLoader loader)
         {
-            var selected = Enum.GetValues(typeof(OzAlgrithm)).Cast<OzAlgrithm>()
-                               .Where(a => a != OzAlgrithm.None && algorithms.HasFlag(a)).ToArray();
+            var selected = DataLoader.Split(algorithms);
             var records = datas.ToArray();
             // results[i][k] is the profile of record i by algorithm k, as height -> density.
             var results = records.Select(d => selected.Select(a =>

@@ -146,8 +146,7 @@ namespace AVORS.OzDataLoader
                     datas = this._rawDatas.Where(d => d.AcquiredAt >= range.StartTime && d.AcquiredAt <= range.EndTime)
                                           .OrderBy(d => d.AcquiredAt).ToArray();
                 }
-                var selected = Enum.GetValues(typeof(OzAlgrithm)).Cast<OzAlgrithm>()
-                                   .Where(a => a != OzAlgrithm.None && algrithms.HasFlag(a)).ToArray();
+                var selected = Split(algrithms);
                 foreach (var data in datas)
                 {
                     foreach (var algrithm in selected)
@@ -157,6 +156,14 @@ namespace AVORS.OzDataLoader
                 }
                 this.LoadingCaculatedDataEnd?.Invoke(this, EventArgs.Empty);
             });
+        }
+
+        /// <summary>
+        /// 组合中的各个算法，按枚举的顺序。
+        /// </summary>
+        public static OzAlgrithm[] Split(OzAlgrithm algrithms)
+        {
+            return Enum.GetValues(typeof(OzAlgrithm)).Cast<OzAlgrithm>().Where(a => a != OzAlgrithm.None && algrithms.HasFlag(a)).ToArray();
         }
 
         /// <summary>
