@@ -1,11 +1,8 @@
-using System;
-
 namespace AVORS.OzData
 {
     /// <summary>
     /// 臭氧差分吸收反演的参数，可序列化为XML（数据文件的 ComputingParam 列与自定义参数文件）。
     /// </summary>
-    [Serializable]
     public class OzComputeParam
     {
         /// <summary>

@@ -77,10 +77,6 @@ namespace AVORS.OzData
     /// </summary>
     public class GeoLocation
     {
-        public GeoLocation()
-        {
-        }
-
         public GeoLocation(double longitude, double latitude, double altitude)
         {
             this.Longitude = longitude;
