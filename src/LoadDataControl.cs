@@ -386,11 +386,12 @@ namespace OzLidarTemporalAnalyst
             Properties.Settings.Default.TerminalAddress = this._hostURL;
             Properties.Settings.Default.Save();
 
-            // A new worker is created per click, with no completion handler. Controls are restored
-            // by the loader's events or by the failure branches of the load methods.
+            // A new worker is created per click. Controls are restored by the loader's events, by
+            // the failure branches of the load methods, or by the completion handler on an exception.
             this._bgwLoading = new BackgroundWorker();
 
             this._bgwLoading.DoWork += this._bgwLoading_DoWork;
+            this._bgwLoading.RunWorkerCompleted += this._bgwLoading_RunWorkerCompleted;
             this._bgwLoading.RunWorkerAsync();
         }
 
@@ -462,6 +463,7 @@ namespace OzLidarTemporalAnalyst
             this._bgwLoading = new BackgroundWorker();
 
             this._bgwLoading.DoWork += this._bgwLoading_DoWork;
+            this._bgwLoading.RunWorkerCompleted += this._bgwLoading_RunWorkerCompleted;
             this._bgwLoading.RunWorkerAsync();
         }
 
@@ -496,6 +498,7 @@ namespace OzLidarTemporalAnalyst
             this._bgwLoading = new BackgroundWorker();
 
             this._bgwLoading.DoWork += this._bgwLoading_DoWork;
+            this._bgwLoading.RunWorkerCompleted += this._bgwLoading_RunWorkerCompleted;
             this._bgwLoading.RunWorkerAsync();
         }
 
@@ -542,6 +545,26 @@ namespace OzLidarTemporalAnalyst
         }
 
         /// <summary>
+        /// Runs on the UI thread when a load or a file check ends. An exception it threw re-enables
+        /// the active tab as the end of a download does, and is then shown on that tab's board.
+        /// </summary>
+        private void _bgwLoading_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error == null)
+                return;
+
+            this.DataLoader_DownloadingDataEnd(this, EventArgs.Empty);
+            this.Dispatcher.BeginInvoke(new Action(
+                () =>
+                {
+                    var infoBoard = this._modeOfLoading == LoadDataMode.FromMachine ? this._infoBoardFromMachine
+                                  : this._modeOfLoading == LoadDataMode.FromFile ? this._infoBoardFromFile : this._infoBoardFromCloud;
+                    infoBoard.State = InfoBoardState.Error;
+                    infoBoard.Infomation = string.Format("加载失败：{0}", e.Error.Message);
+                }));
+        }
+
+        /// <summary>
         /// Runs on the worker thread, and every control access goes through the dispatcher.
         /// BeginInvoke only queues the UI changes, so they can land after the connection attempt
         /// has started.
@@ -573,89 +596,95 @@ namespace OzLidarTemporalAnalyst
 
             var connected = OzDevProxy.Instance.Connect();
 
-            if (connected)
+            try
             {
-                this._dataLoader.ClearData();
-                this._dataLoader.DevID = OzDevProxy.Instance.DevID;
-                this._dataLoader.DevName = OzDevProxy.Instance.DevName;
-
-                var param = OzDevProxy.Instance.ComputeParam;
-                // DefaultComputeParam always takes the source's parameters. The loader gets them
-                // only when UseDefaultComputeParam is set; otherwise it keeps the parameters it
-                // already has.
-                this.DefaultComputeParam = param;
-                if (this.UseDefaultComputeParam)
-                    this._dataLoader.ComputeParam = param;
-
-
-                // Raw data and state data are loaded inside one Begin/EndLoadingRawData bracket,
-                // raw records first. Each loop ends at the first null the proxy returns, so an
-                // empty range ends the loop at once with nothing added.
-                this._dataLoader.BeginLoadingRawData();
-                OzDevProxy.Instance.BeginQueryData(this.DataRange.StartTime, this.DataRange.EndTime);
-
-                OzRawData data = null;
-                do
+                if (connected)
                 {
-                    data = OzDevProxy.Instance.GetNextOzData();
-                    if (data != null)
-                    {
-                        this._dataLoader.AddRawData(data);
+                    this._dataLoader.ClearData();
+                    this._dataLoader.DevID = OzDevProxy.Instance.DevID;
+                    this._dataLoader.DevName = OzDevProxy.Instance.DevName;
 
-                        // This event is raised on the worker thread. A handler that touches UI
-                        // must marshal to the dispatcher itself.
-                        if (RawDataLoaded!=null)
-                            RawDataLoaded(this, new DataQueryRespondEventArgs() { Data = data });
+                    var param = OzDevProxy.Instance.ComputeParam;
+                    // DefaultComputeParam always takes the source's parameters. The loader gets them
+                    // only when UseDefaultComputeParam is set; otherwise it keeps the parameters it
+                    // already has.
+                    this.DefaultComputeParam = param;
+                    if (this.UseDefaultComputeParam)
+                        this._dataLoader.ComputeParam = param;
+
+
+                    // Raw data and state data are loaded inside one Begin/EndLoadingRawData bracket,
+                    // raw records first. Each loop ends at the first null the proxy returns, so an
+                    // empty range ends the loop at once with nothing added.
+                    this._dataLoader.BeginLoadingRawData();
+                    OzDevProxy.Instance.BeginQueryData(this.DataRange.StartTime, this.DataRange.EndTime);
+
+                    OzRawData data = null;
+                    do
+                    {
+                        data = OzDevProxy.Instance.GetNextOzData();
+                        if (data != null)
+                        {
+                            this._dataLoader.AddRawData(data);
+
+                            // This event is raised on the worker thread. A handler that touches UI
+                            // must marshal to the dispatcher itself.
+                            if (RawDataLoaded!=null)
+                                RawDataLoaded(this, new DataQueryRespondEventArgs() { Data = data });
+
+                        }
+                    }
+                    while (data != null);
+
+
+                    OzDevProxy.Instance.BeginQueryStateData(this.DataRange.StartTime, this.DataRange.EndTime);
+                    LidarStateData state = null;
+
+                    do
+                    {
+                        state = OzDevProxy.Instance.GetNextOzStateData();
+                        if (state != null)
+                        {
+                            this._dataLoader.AddLidarStateData(state);
+
+                            if (StateDataLoaded != null)
+                                StateDataLoaded(this, new StateQueryRespondEventArgs() { State = state });
+
+                        }
 
                     }
+                    while (state != null);
+
+                    this._dataLoader.EndLoadingRawData();
                 }
-                while (data != null);
-
-
-                OzDevProxy.Instance.BeginQueryStateData(this.DataRange.StartTime, this.DataRange.EndTime);
-                LidarStateData state = null;
-
-                do
+                else
                 {
-                    state = OzDevProxy.Instance.GetNextOzStateData();
-                    if (state != null)
-                    {
-                        this._dataLoader.AddLidarStateData(state);
+                    // Loading never started on this path, so the controls disabled above are
+                    // re-enabled here directly and the error is shown.
+                    this.Dispatcher.BeginInvoke(new Action(
+                           () =>
+                           {
+                               this._tabFromFile.IsEnabled = true;
+                               this._tabFromCloud.IsEnabled = true;
 
-                        if (StateDataLoaded != null)
-                            StateDataLoaded(this, new StateQueryRespondEventArgs() { State = state });
+                               this._btnLoadFromMachine.IsEnabled = true;
+                               this._hostBox.IsEnabled = true;
 
-                    }
+                               this._dev_dtBegin.IsEnabled = true;
+                               this._dev_dtEnd.IsEnabled = true;
 
+                               this._infoBoardFromMachine.State = InfoBoardState.Error;
+                               this._infoBoardFromMachine.Infomation = "连接设备未成功，请检查网络";
+                           }));
                 }
-                while (state != null);
-
-                this._dataLoader.EndLoadingRawData();
             }
-            else
+            finally
             {
-                // Loading never started on this path, so the controls disabled above are
-                // re-enabled here directly and the error is shown.
-                this.Dispatcher.BeginInvoke(new Action(
-                       () =>
-                       {
-                           this._tabFromFile.IsEnabled = true;
-                           this._tabFromCloud.IsEnabled = true;
-
-                           this._btnLoadFromMachine.IsEnabled = true;
-                           this._hostBox.IsEnabled = true;
-
-                           this._dev_dtBegin.IsEnabled = true;
-                           this._dev_dtEnd.IsEnabled = true;
-
-                           this._infoBoardFromMachine.State = InfoBoardState.Error;
-                           this._infoBoardFromMachine.Infomation = "连接设备未成功，请检查网络";
-                       }));
+                // Reached after a successful connect, a failed one, and an exception while
+                // querying. OzDevProxy.Instance is one shared instance that
+                // UploadAlgrithmParamsToMachine also uses.
+                OzDevProxy.Instance.Disconnect();
             }
-
-            // Reached after both a successful and a failed connect. OzDevProxy.Instance is one
-            // shared instance that UploadAlgrithmParamsToMachine also uses.
-            OzDevProxy.Instance.Disconnect();
         }
 
         private void LoadFromFile()
@@ -681,10 +710,10 @@ namespace OzLidarTemporalAnalyst
             dbConn.DataSource = this._dataFileName;
 
 
-            // The connection is created outside the using block and disposed after the context, at
-            // the end of the method.
+            // The connection is disposed after the context, also when the load throws.
             var conn = new SqlCeConnection();
             conn.ConnectionString = dbConn.ConnectionString;
+            using (conn)
             using (var data = new OzRawDBFile(conn))
             {
                 // SingleOrDefault allows at most one device row. None gives null and the negative
@@ -796,8 +825,6 @@ namespace OzLidarTemporalAnalyst
                        }));
                 }
             }
-
-            conn.Dispose();
         }
 
         /// <summary>
@@ -837,7 +864,8 @@ namespace OzLidarTemporalAnalyst
                             using (var data = new OzRawDBFile(conn))
                             {
                                 var dev = data.Oz_dev.SingleOrDefault();
-                                if (dev != null)
+                                // A file with no raw records has no range to offer.
+                                if (dev != null && data.Oz_raw.Any())
                                 {
                                         // All timestamps are read into memory to take the first
                                         // and the last one.
@@ -880,7 +908,7 @@ namespace OzLidarTemporalAnalyst
                                            () =>
                                            {
                                                this._infoBoardFromFile.State = InfoBoardState.Negative;
-                                               this._infoBoardFromFile.Infomation = "无法找到设备信息，请重新选择文件";
+                                               this._infoBoardFromFile.Infomation = dev == null ? "无法找到设备信息，请重新选择文件" : "所选文件没有数据";
                                            }));
                                 }
                             }
@@ -901,6 +929,7 @@ namespace OzLidarTemporalAnalyst
                             }));
 
                     };
+            bgw.RunWorkerCompleted += this._bgwLoading_RunWorkerCompleted;
             bgw.RunWorkerAsync();
         }
 
@@ -1100,6 +1129,7 @@ namespace OzLidarTemporalAnalyst
         {
             var bgw = new BackgroundWorker();
             bgw.DoWork += this._bgwLoading_DoWork;
+            bgw.RunWorkerCompleted += this._bgwLoading_RunWorkerCompleted;
             bgw.RunWorkerAsync();
         }
 
@@ -1214,9 +1244,10 @@ namespace OzLidarTemporalAnalyst
             
             var result = mx.Connect();
 
-            // The device must exist under the name shown; null gives the "device does not exist"
-            // message.
-            var devInfo  = mx.Client.AccessLidar(devName, 0);
+            // The device is asked for only once logged in, and must exist under the name shown.
+            // A failed login shows its result's enum name; a missing device gives the "device does
+            // not exist" message.
+            var devInfo  = result == LoginResult.OK ? mx.Client.AccessLidar(devName, 0) : null;
             if (devInfo != null)
             {
                 var bRet = mx.Client.UploadDefaultAlgrithmParams(param);
@@ -1238,7 +1269,7 @@ namespace OzLidarTemporalAnalyst
             else
             {
                 this._infoBoardFromCloud.State = InfoBoardState.Error;
-                this._infoBoardFromCloud.Infomation = "请求的设备不存在";
+                this._infoBoardFromCloud.Infomation = result == LoginResult.OK ? "请求的设备不存在" : result.ToString();
             }
 
 

@@ -63,7 +63,7 @@ namespace OzLidarTemporalAnalyst
             _dataView.DataLoader = _dataLoader;
             // Points the shared device proxy at the terminal address from user settings.
             OzDevProxy.Instance.URLString = OzLidarTemporalAnalyst.Properties.Settings.Default.TerminalAddress;
-            _mapStyle.SelectedItem = ESRI.ArcGIS.Client.Bing.TileLayer.LayerType.Road;
+            _mapStyle.SelectedItem = LidarWare.Tools.MapStyle.BaiduMap;
             this.Loaded += MainWindow_Loaded;
             this.Closing += MainWindow_Closing;
         }
@@ -215,15 +215,26 @@ namespace OzLidarTemporalAnalyst
             // selection.
             this.SetBinding(SelectedDataProperty, new Binding("SelectedData") { Source = _dataView });
             // Parameters come either from the load control's defaults or from the saved custom
-            // file, chosen by UseDefaultAlgorithmParam.
+            // file, chosen by UseDefaultAlgorithmParam; a file that can no longer be read falls back
+            // to the defaults, as in btnChange_Click.
             if (UseDefaultAlgorithmParam)
             {
                 _dataLoader.ComputeParam = _dataLoadControl.DefaultComputeParam;
             }
             else
             {
-                var param = LidarWare.Tools.Serializer.FromXMLFile<OzComputeParam>(_customParamFile);
-                _dataLoader.ComputeParam = param;
+                try
+                {
+                    var param = LidarWare.Tools.Serializer.FromXMLFile<OzComputeParam>(_customParamFile);
+                    _dataLoader.ComputeParam = param;
+                }
+                catch
+                {
+                    MessageBox.Show(string.Format("加载反演参数文件失败，使用设备默认的反演参数，请检查文件\n{0}", _customParamFile));
+                    UseDefaultAlgorithmParam = true;
+                    _dataLoadControl.UseDefaultComputeParam = true;
+                    _dataLoader.ComputeParam = _dataLoadControl.DefaultComputeParam;
+                }
             }
             _dataView.DataLoader = _dataLoader;
             dataViewContainner.Content = _dataView;
@@ -384,6 +395,8 @@ namespace OzLidarTemporalAnalyst
                         _dataLoader.ComputeParam = _dataLoadControl.DefaultComputeParam;
                     }
                 }
+                // Later loads follow the same choice, as after a view change.
+                _dataLoadControl.UseDefaultComputeParam = UseDefaultAlgorithmParam;
                 // Recomputes with the new parameters over the current range.
                 _dataLoader.LoadCaculatedDataAsync(_dataView.SelectedAlgrithms, _dataLoadControl.DataRange);
             }
