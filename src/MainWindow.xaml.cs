@@ -74,7 +74,7 @@ namespace OzLidarTemporalAnalyst
         /// </summary>
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            ((System.Windows.FrameworkElement)_gps).SetBinding(AVORS.OzVisual.GeoLocator.LocationProperty, (System.Windows.Data.BindingBase)new System.Windows.Data.Binding("SelectedData.Location") { Source = (object)this });
+            _gps.SetBinding(GeoLocator.LocationProperty, new Binding("SelectedData.Location") { Source = this });
             map.Zoom(5d);
         }
 
@@ -144,7 +144,7 @@ namespace OzLidarTemporalAnalyst
             if (_dataView != null)
             {
                 dataViewContainner.Content = null;
-                BindingOperations.ClearAllBindings((DependencyObject)_dataView);
+                BindingOperations.ClearAllBindings(_dataView);
                 _dataView.DataLoader = null;
                 _dataView = null;
                 _dataLoadControl.Init();
@@ -165,41 +165,41 @@ namespace OzLidarTemporalAnalyst
             // Toolbar controls are bound two-way, so the checkboxes, combos and view stay in step
             // whichever side changes; the two data sources flow one way from the window.
             _dataView.Dignostic = OzLidarTemporalAnalyst.Properties.Settings.Default.Dignostic;
-            ((FrameworkElement)_dataView).SetBinding(IDataView.RawDatasProperty,
+            _dataView.SetBinding(IDataView.RawDatasProperty,
                               new Binding("RawDatas")
                               {
                                   Source = this
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.StateDatasProperty,
+            _dataView.SetBinding(IDataView.StateDatasProperty,
                               new Binding("StateDatas")
                               {
                                   Source = this
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.EnableRangeLimitProperty,
+            _dataView.SetBinding(IDataView.EnableRangeLimitProperty,
                               new Binding("IsChecked")
                               {
                                   Source = _cbxEnalbeRangeLimitation,
                                   Mode = BindingMode.TwoWay
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.SelectedAverageTypeProperty,
+            _dataView.SetBinding(IDataView.SelectedAverageTypeProperty,
                               new Binding("SelectedItem")
                               {
                                   Source = _cbxTimeAverage,
                                   Mode = BindingMode.TwoWay
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.UseRangeAverageProperty,
+            _dataView.SetBinding(IDataView.UseRangeAverageProperty,
                               new Binding("IsChecked")
                               {
                                   Source = _cbxUseRangeAverage,
                                   Mode = BindingMode.TwoWay
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.IsCorrectOzProperty,
+            _dataView.SetBinding(IDataView.IsCorrectOzProperty,
                               new Binding("IsChecked")
                               {
                                   Source = _cbxIsCorrectOz,
                                   Mode = BindingMode.TwoWay
                               });
-            ((FrameworkElement)_dataView).SetBinding(IDataView.OzUnitProperty,
+            _dataView.SetBinding(IDataView.OzUnitProperty,
                               new Binding("SelectedValue")
                               {
                                   Source = _cbxOzUnit,
