@@ -10,7 +10,6 @@ namespace OzLidarTemporalAnalyst
     using System.ComponentModel;
     using System.Data.SqlServerCe;
     using System.IO;
-    using System.Linq;
 
     using AVORS.MatrixAuth.Data;
     using AVORS.OzData;
@@ -731,18 +730,16 @@ namespace OzLidarTemporalAnalyst
 
                     this._dataLoader.BeginLoadingRawData();
 
-                    // This is the same single device row as dev, queried again.
-                    var devLocal = data.Oz_dev.SingleOrDefault();
-                    this._dataLoader.DevID = devLocal.DevID;
-                    this._dataLoader.DevName = devLocal.DevName;
+                    this._dataLoader.DevID = dev.DevID;
+                    this._dataLoader.DevName = dev.DevName;
 
                    OzComputeParam param;
                     // An empty parameter column yields a default OzComputeParam. Otherwise the XML
                     // written by UploadAlgrithmParamsToFile is read back.
-                    if (string.IsNullOrEmpty(devLocal.ComputingParam))
+                    if (string.IsNullOrEmpty(dev.ComputingParam))
                         param = new OzComputeParam();
                     else
-                        param = Serializer.FromXmlString<OzComputeParam>(devLocal.ComputingParam);
+                        param = Serializer.FromXmlString<OzComputeParam>(dev.ComputingParam);
                     this.DefaultComputeParam = param;
                     if (this.UseDefaultComputeParam)
                         this._dataLoader.ComputeParam = param;
@@ -756,7 +753,7 @@ namespace OzLidarTemporalAnalyst
                                   select raw;
                     foreach (var raw in rawData)
                     {
-                        var t = new OzRawData()
+                        var ozRawData = new OzRawData()
                         {
                             AcquiredAt = raw.AcquiredAt,
 
@@ -778,9 +775,9 @@ namespace OzLidarTemporalAnalyst
                             WindSpeed = raw.Ws,
                         };
 
-                        this._dataLoader.AddRawData(t);
+                        this._dataLoader.AddRawData(ozRawData);
                         if (RawDataLoaded != null)
-                            RawDataLoaded(this, new DataQueryRespondEventArgs() { Data = t });
+                            RawDataLoaded(this, new DataQueryRespondEventArgs() { Data = ozRawData });
                     }
 
                    var stateData = from s in data.Oz_running_param
