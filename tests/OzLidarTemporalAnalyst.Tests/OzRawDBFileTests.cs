@@ -8,7 +8,7 @@ using Xunit;
 namespace OzLidarTemporalAnalyst.Tests
 {
     /// <summary>
-    /// The file job: an .ozr file read through OzRawDBFile with the queries of LoadDataControl.
+    /// An .ozr file read through OzRawDBFile with the queries of LoadDataControl.
     /// </summary>
     public class OzRawDBFileTests
     {
