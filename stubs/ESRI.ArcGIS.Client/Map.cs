@@ -1,6 +1,5 @@
 // Stand-in for the ESRI ArcGIS API for WPF (ESRI.ArcGIS.Client), written from its callers: a map control that
-// holds its layers and keeps its resolution and centre, a tiled layer base, a map point and the Bing layer types.
-// It draws no map.
+// holds its layers and keeps its resolution and centre, a tiled layer base and a map point. It draws no map.
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
@@ -10,7 +9,6 @@ using ESRI.ArcGIS.Client.Geometry;
 
 [assembly: XmlnsDefinition("http://schemas.esri.com/arcgis/client/2009", "ESRI.ArcGIS.Client")]
 [assembly: XmlnsDefinition("http://schemas.esri.com/arcgis/client/2009", "ESRI.ArcGIS.Client.Geometry")]
-[assembly: XmlnsDefinition("http://schemas.esri.com/arcgis/client/2009", "ESRI.ArcGIS.Client.Bing")]
 
 namespace ESRI.ArcGIS.Client
 {
@@ -109,19 +107,5 @@ namespace ESRI.ArcGIS.Client.Geometry
         public double X { get; set; }
 
         public double Y { get; set; }
-    }
-}
-
-namespace ESRI.ArcGIS.Client.Bing
-{
-    /// <summary>
-    /// Bing Maps tile layer; only its layer types are used.
-    /// </summary>
-    public class TileLayer
-    {
-        public enum LayerType
-        {
-            Road
-        }
     }
 }
